@@ -6,5 +6,5 @@ internal static class BuildInfo {
     /// <summary>
     /// Hex SHA-256 digest for the bundled payload.
     /// </summary>
-    public const string PayloadSHA256 = "a9908b3aea627883ab318c87357e14b7bcd183a283f1fa818be095c7d213fe78";
+    public const string PayloadSHA256 = "943dbc83e73ced0cf5a6dbf1792fe5449c0907f43b54626da437f767751408bf";
 }
