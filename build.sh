@@ -17,5 +17,6 @@ find "$out/payload" -exec touch -d 2000-01-01 {} +
 rm -f "$out/payload.zip"; (cd "$out/payload" && zip -qrX "$out/payload.zip" Connecting-PC)
 sha=$(sha256sum "$out/payload.zip" | cut -d' ' -f1)
 sed -i "s/PayloadSHA256 = \"[0-9a-f]*\"/PayloadSHA256 = \"$sha\"/" 001_part/src/BuildInfo.cs
+mkdir -p "$out/stubs"; gcc -shared -fPIC -O2 $(pkg-config --cflags mono-2) -o "$out/stubs/libwinapi.so" stubs/windows/winapi.c
 build 001_part setup; build stubs/windows/WScript.Shell.csproj setup
 dotnet build tests -nologo -v q -c Release

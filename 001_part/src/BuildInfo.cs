@@ -6,5 +6,5 @@ internal static class BuildInfo {
     /// <summary>
     /// Hex SHA-256 digest for the bundled payload.
     /// </summary>
-    public const string PayloadSHA256 = "943dbc83e73ced0cf5a6dbf1792fe5449c0907f43b54626da437f767751408bf";
+    public const string PayloadSHA256 = "64d11dd47193a30ba7719cc84bb0bf6f711ac812261fd9a7069da5643722f67f";
 }
