@@ -6,5 +6,5 @@ internal static class BuildInfo {
     /// <summary>
     /// Hex SHA-256 digest for the bundled payload.
     /// </summary>
-    public const string PayloadSHA256 = "64d11dd47193a30ba7719cc84bb0bf6f711ac812261fd9a7069da5643722f67f";
+    public const string PayloadSHA256 = "38bedc62effb271b9fde1d448da2f486c4c7fbc471138aa31181a5fdc688fbfb";
 }
