@@ -6,5 +6,5 @@ internal static class BuildInfo {
     /// <summary>
     /// Hex SHA-256 digest for the bundled payload.
     /// </summary>
-    public const string PayloadSHA256 = "38bedc62effb271b9fde1d448da2f486c4c7fbc471138aa31181a5fdc688fbfb";
+    public const string PayloadSHA256 = "c3a7f92b70381f4608cbb09a16024822fce05e2b195a12565f4099b501ba4870";
 }
