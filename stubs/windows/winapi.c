@@ -3,7 +3,6 @@
  * them and the share modes of streams that are already open hold. Run/install: stubs/windows/run. */
 #include <stdint.h>
 #include <stdlib.h>
-#include <string.h>
 #include <unistd.h>
 #include <stdio.h>
 #include <sys/stat.h>
