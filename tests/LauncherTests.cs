@@ -20,13 +20,27 @@ public class LauncherTests {
         Assert.EndsWith("\"args\": [\"spazio italiano\", \"fine\\\\\", \"una\\\"citazione\", \"caff\\u00e8 \\u2615\", \"https://example.invalid/?x=a&b=c\"]}\n", json);
     }
 
-    [Fact]
-    public void SelfTestReportsAnIncompletePackage() {
+    static string CopyApp() {
         string copy = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
         foreach (string file in Directory.GetFiles(Payload.App, "*", SearchOption.AllDirectories)) {
             string target = copy + file.Substring(Payload.App.Length);
             Directory.CreateDirectory(Path.GetDirectoryName(target)); File.Copy(file, target);
         }
+        return copy;
+    }
+
+    [Fact]
+    public void SelfTestReadsMoreStderrThanThePipeHolds() {
+        string copy = CopyApp();
+        File.WriteAllText(Path.Combine(copy, "remote_rtc.py"), "import sys\nsys.stderr.write('avviso\\n' * 20000)\n");
+        string report = Path.GetTempFileName();
+        Assert.Equal(0, Payload.Run(Path.Combine(copy, "Connecting-PC.exe"), "--package-self-test", report).code);
+        Assert.StartsWith("{\"ok\": true,", File.ReadAllText(report));
+    }
+
+    [Fact]
+    public void SelfTestReportsAnIncompletePackage() {
+        string copy = CopyApp();
         File.Delete(Path.Combine(copy, "web", "index.html"));
         string report = Path.GetTempFileName();
         Assert.Equal(1, Payload.Run(Path.Combine(copy, "Connecting-PC.exe"), "--package-self-test", report).code);

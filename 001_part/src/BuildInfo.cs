@@ -6,5 +6,5 @@ internal static class BuildInfo {
     /// <summary>
     /// Hex SHA-256 digest for the bundled payload.
     /// </summary>
-    public const string PayloadSHA256 = "c3a7f92b70381f4608cbb09a16024822fce05e2b195a12565f4099b501ba4870";
+    public const string PayloadSHA256 = "29b14f62332e3cfc14a60d2b378abc36fe83ea4704173f61b6edfebe3f6396d2";
 }

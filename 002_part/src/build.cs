@@ -68,12 +68,12 @@ internal static class Launcher {
                 info.RedirectStandardOutput = true;
                 info.RedirectStandardError = true;
                 using (Process process = Process.Start(info)) {
-                    // Stdout is read fully before stderr; a child that fills the stderr pipe while
-                    // stdout is still open can block both processes.
+                    // Stderr is read alongside stdout, so a child that fills the stderr pipe cannot
+                    // block both processes.
+                    System.Threading.Tasks.Task<string> error = process.StandardError.ReadToEndAsync();
                     string output = process.StandardOutput.ReadToEnd();
-                    string error = process.StandardError.ReadToEnd();
                     process.WaitForExit();
-                    if (process.ExitCode != 0) throw new InvalidOperationException("Runtime self-test failed: " + error);
+                    if (process.ExitCode != 0) throw new InvalidOperationException("Runtime self-test failed: " + error.Result);
                     File.WriteAllText(args[1], output, new UTF8Encoding(false));
                 }
                 return 0;
