@@ -65,8 +65,9 @@ internal sealed class InstallWindow : Form {
                 installed = executable;
                 progress.Value = 100; status.Text = "Installazione completata. Trovi Connecting PC nel menu Start.";
                 install.Text = "Apri l’app"; install.Enabled = true; installing = false;
-                // The install is done, so a failed start is reported apart; the button can retry it.
-                if (launch) { try { Setup.Launch(installed); Close(); } catch (Exception exception) { MessageBox.Show(this, exception.Message, "Connecting PC", MessageBoxButtons.OK, MessageBoxIcon.Error); } }
+                // The install is done, so the start goes through the button's open path, which reports a
+                // failed start apart and leaves the button to retry it.
+                if (launch) install.PerformClick();
             } catch (Exception exception) {
                 installing = false; install.Enabled = true; desktop.Enabled = true; open.Enabled = true;
                 status.Text = "Installazione non completata. Puoi riprovare.";
