@@ -6,5 +6,5 @@ internal static class BuildInfo {
     /// <summary>
     /// Hex SHA-256 digest for the bundled payload.
     /// </summary>
-    public const string PayloadSHA256 = "29b14f62332e3cfc14a60d2b378abc36fe83ea4704173f61b6edfebe3f6396d2";
+    public const string PayloadSHA256 = "35d67cf125f44c107b3e1666f7974192329ffdf75b223b250256dcb2ca6bbcd4";
 }

@@ -13,7 +13,7 @@ using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using Microsoft.Win32.SafeHandles;
-using Shell = System.Runtime.InteropServices.ComTypes.FILETIME;
+using FILETIME = System.Runtime.InteropServices.ComTypes.FILETIME;
 
 static class Uninstall {
     internal const string RegistryPath = "Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\ConnectingPC";
@@ -42,7 +42,7 @@ static class Uninstall {
     }
 
     struct FileInfo {
-        internal uint Attributes; internal Shell Creation; internal Shell Access; internal Shell Write;
+        internal uint Attributes; internal FILETIME Creation; internal FILETIME Access; internal FILETIME Write;
         internal uint Volume; internal uint SizeHigh; internal uint SizeLow; internal uint Links;
         internal uint IndexHigh; internal uint IndexLow;
     }
