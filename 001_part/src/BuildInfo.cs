@@ -6,5 +6,5 @@ internal static class BuildInfo {
     /// <summary>
     /// Hex SHA-256 digest for the bundled payload.
     /// </summary>
-    public const string PayloadSHA256 = "35d67cf125f44c107b3e1666f7974192329ffdf75b223b250256dcb2ca6bbcd4";
+    public const string PayloadSHA256 = "9143fabdf370b84a1c04f0167b5c0a748060e0bf7ed22e9696416e48f57b5fc0";
 }

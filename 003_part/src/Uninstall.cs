@@ -264,7 +264,7 @@ static class Uninstall {
         var entry = release.Entries.Single(e => Same(e.Path, Path.Combine(release.Root, "Connecting-PC.exe")));
         // The executable is started only if its hash still matches the manifest.
         if (!File.Exists(entry.Path) || Hash(entry.Path) != entry.Hash) throw new IOException("Avvio non verificato: chiudi l’app manualmente e riprova.");
-        using (var process = Process.Start(new ProcessStartInfo(entry.Path, "--quit") {
+        using (Process.Start(new ProcessStartInfo(entry.Path, "--quit") {
             UseShellExecute = false, CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden, WorkingDirectory = release.Root
         })) { }
         var timer = Stopwatch.StartNew();
@@ -354,7 +354,7 @@ static class Uninstall {
                 File.Copy(self, copy, false);
                 // The copy is compared by hash before it is launched.
                 if (Hash(self) != Hash(copy)) throw new IOException("Copia temporanea non integra.");
-                using (var process = Process.Start(new ProcessStartInfo(copy, "--remove") {
+                using (Process.Start(new ProcessStartInfo(copy, "--remove") {
                     UseShellExecute = false, CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden
                 })) { }
                 return 0;
