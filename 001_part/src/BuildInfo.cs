@@ -6,5 +6,5 @@ internal static class BuildInfo {
     /// <summary>
     /// Hex SHA-256 digest for the bundled payload.
     /// </summary>
-    public const string PayloadSHA256 = "9143fabdf370b84a1c04f0167b5c0a748060e0bf7ed22e9696416e48f57b5fc0";
+    public const string PayloadSHA256 = "72335e64fc514c8cf1cd8ae6e9163938310d9f26e7d2241eca56b1b51ddd4217";
 }
