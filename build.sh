@@ -5,7 +5,7 @@ set -euo pipefail
 cd "$(dirname "$0")"
 out=$PWD/out; app=$out/payload/Connecting-PC
 build() { dotnet build "$1" -nologo -v q -c Release -o "$out/$2"; }
-build 002_part launcher; build 003_part uninstall; build stubs/python python
+build Connecting-PC launcher; build Uninstall uninstall; build stubs/python python
 rm -rf "$out/payload"; mkdir -p "$app/runtime"
 cp "$out/launcher/Connecting-PC.exe" "$out/uninstall/Uninstall.exe" "$app/"
 cp "$out/python/python.exe" "$app/runtime/python.exe"; cp "$out/python/python.exe" "$app/runtime/pythonw.exe"
@@ -16,7 +16,7 @@ cp -r stubs/app/. "$app/"
 find "$out/payload" -exec touch -d 2000-01-01 {} +
 rm -f "$out/payload.zip"; (cd "$out/payload" && zip -qrX "$out/payload.zip" Connecting-PC)
 sha=$(sha256sum "$out/payload.zip" | cut -d' ' -f1)
-sed -i "s/PayloadSHA256 = \"[0-9a-f]*\"/PayloadSHA256 = \"$sha\"/" 001_part/src/BuildInfo.cs
+sed -i "s/PayloadSHA256 = \"[0-9a-f]*\"/PayloadSHA256 = \"$sha\"/" Connecting-PC-Setup/src/BuildInfo.cs
 mkdir -p "$out/stubs"; gcc -shared -fPIC -O2 $(pkg-config --cflags mono-2) -o "$out/stubs/libwinapi.so" stubs/windows/winapi.c
-build 001_part setup; build stubs/windows/WScript.Shell.csproj setup
+build Connecting-PC-Setup setup; build stubs/windows/WScript.Shell.csproj setup
 dotnet build tests -nologo -v q -c Release

@@ -6,5 +6,5 @@ internal static class BuildInfo {
     /// <summary>
     /// Hex SHA-256 digest for the bundled payload.
     /// </summary>
-    public const string PayloadSHA256 = "72335e64fc514c8cf1cd8ae6e9163938310d9f26e7d2241eca56b1b51ddd4217";
+    public const string PayloadSHA256 = "f235b488dcf978d8124a86c9880f8c3ecb2250da79a000d456a61cfd279b2b13";
 }
