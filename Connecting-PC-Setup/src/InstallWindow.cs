@@ -65,8 +65,8 @@ internal sealed class InstallWindow : Form {
                 installed = executable;
                 progress.Value = 100; status.Text = "Installazione completata. Trovi Connecting PC nel menu Start.";
                 install.Text = "Apri l’app"; install.Enabled = true; installing = false;
-                // The install is done, so the start goes through the button's open path, which reports a
-                // failed start apart and leaves the button to retry it.
+                // The install is done, so the start goes through the button's open path: a failed start
+                // shows its own error and the button stays to retry it.
                 if (launch) install.PerformClick();
             } catch (Exception exception) {
                 installing = false; install.Enabled = true; desktop.Enabled = true; open.Enabled = true;
